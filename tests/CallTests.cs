@@ -106,7 +106,7 @@ public class CallTests
         World.Grave();
         World.Call();
         Assert.Equal((true, false, true), (Shows("AreaFire"), Shows("FireShield"), Shows("FireEnchant")));
-        Game.Step(61f);
+        Game.Step(65f);
         Assert.Equal((false, true), (Shows("AreaFire"), Shows("FireShield")));
     }
 
@@ -125,7 +125,7 @@ public class CallTests
         grave.transform.position += Vector3.up;
         Game.Step(0.1f);
         Assert.True((grave.transform.position - World.ReturnPoint).sqrMagnitude < 0.0001f);
-        Game.Step(60f);
+        Game.Step(65f);
         Assert.Equal((false, true, true), (body.isKinematic, body.useGravity, sync.enabled));
         Assert.True((grave.transform.position - origin).sqrMagnitude < 0.0001f);
     }

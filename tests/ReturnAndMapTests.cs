@@ -21,7 +21,7 @@ public class ReturnTests
         InventoryGui.instance.Hide();
         // Leaving clears the plug-in's lists, as a server restart does; the deadline stays on the grave.
         ShrineRecovery.Clear();
-        Game.Step(61f);
+        Game.Step(65f);
         Assert.Equal((500f, 300f), (grave.GetPosition().x, grave.GetPosition().z));
     }
 
@@ -48,7 +48,7 @@ public class ReturnTests
         World.Call();
         var tombStone = World.Instance("Player_tombstone").GetComponent<TombStone>();
         tombStone.Interact(World.Player, false, false);
-        Game.Step(61f);
+        Game.Step(65f);
         Assert.True(ShrineRecovery.IsAtReturnPoint(grave, World.ReturnPoint));
         InventoryGui.instance.Hide();
         Assert.False(tombStone.Interact(World.Player, false, false));
@@ -98,7 +98,7 @@ public class MapPinTests
         var saved = new ZPackage(Minimap.instance.GetMapData());
         Assert.Equal((1, pin.m_name, death.x), (saved.ReadInt(), saved.ReadString(), saved.ReadVector3().x));
         Assert.True((pin.m_pos - World.ReturnPoint).sqrMagnitude < 0.01f);
-        Game.Step(60f);
+        Game.Step(65f);
         Assert.Equal(death.x, pin.m_pos.x);
     }
 

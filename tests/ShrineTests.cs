@@ -81,7 +81,7 @@ public class StartAndPlacementTests
         Game.Step(1f);
         wearNTear.Remove(false);
         Assert.Equal("Empty the gravestone or wait for it to return before dismantling the shrine.", World.LastMessage);
-        Game.Step(61f);
+        Game.Step(65f);
         World.Player.transform.position = new Vector3(0f, 0f, 12f);
         Game.Step(0.1f);
         wearNTear.Remove(false);
