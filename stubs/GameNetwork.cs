@@ -223,12 +223,12 @@ public sealed class ZPackage
 
 /// <summary>
 /// One end of a connection: Invoke runs the handler registered under that name on the other end, at once.
+/// Connections last as long as the world here.
 /// </summary>
 public sealed class ZRpc
 {
     private readonly Dictionary<string, Action<object[]>> handlers = new();
     private ZRpc other;
-    private bool connected = true;
 
     public static (ZRpc, ZRpc) Pair()
     {
@@ -249,11 +249,10 @@ public sealed class ZRpc
 
     public void Invoke(string method, params object[] parameters)
     {
-        if (connected && other.handlers.TryGetValue(method, out var handler)) handler(parameters);
+        if (other.handlers.TryGetValue(method, out var handler)) handler(parameters);
     }
 
-    public bool IsConnected() => connected;
-    public void Disconnect() => connected = other.connected = false;
+    public bool IsConnected() => true;
 }
 
 public sealed class ZSocket(string hostName)
@@ -270,9 +269,9 @@ public sealed class ZNetPeer(ZRpc rpc, long uid, string hostName)
     public ZDOID m_characterID;
 
     /// <summary>
-    /// Ready once the handshake gave it an id, and while its connection lasts.
+    /// Ready once the handshake has given it an id.
     /// </summary>
-    public bool IsReady() => m_uid != 0L && m_rpc.IsConnected();
+    public bool IsReady() => m_uid != 0L;
 
     public Vector3 GetRefPos() => ZDOMan.instance.GetZDO(m_characterID)?.GetPosition() ?? default;
 }

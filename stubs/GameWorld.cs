@@ -13,7 +13,6 @@ using Object = UnityEngine.Object;
 public interface Hoverable
 {
     string GetHoverText();
-    string GetHoverName();
 }
 
 public interface Interactable

@@ -304,7 +304,6 @@ public struct Vector3(float x, float y, float z)
     public static Vector3 up => new(0f, 1f, 0f);
     public static Vector3 forward => new(0f, 0f, 1f);
     public float sqrMagnitude => x * x + y * y + z * z;
-    public float magnitude => MathF.Sqrt(sqrMagnitude);
 
     public static Vector3 Scale(Vector3 a, Vector3 b) => new(a.x * b.x, a.y * b.y, a.z * b.z);
     public static Vector3 operator +(Vector3 a, Vector3 b) => new(a.x + b.x, a.y + b.y, a.z + b.z);
@@ -374,9 +373,9 @@ public static class Time
 public static class Application
 {
     /// <summary>
-    /// True for a headless server; the host's part sets it as the game's -batchmode flag would.
+    /// The stand-in runs as the windowed game, never as a headless server.
     /// </summary>
-    public static bool isBatchMode { get; set; }
+    public static bool isBatchMode => false;
 }
 
 public static class LayerMask
@@ -518,7 +517,7 @@ public static class PlayerLoop
     /// <summary>
     /// Destroys every root of the world that is left, as a scene change does, except those kept.
     /// </summary>
-    public static void UnloadScene()
+    internal static void UnloadScene()
     {
         foreach (var root in Live.Select(b => b.transform.root.gameObject).Distinct().Where(g => !g.kept).ToList())
             Object.Destroy(root);
