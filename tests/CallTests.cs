@@ -41,7 +41,7 @@ public class CallTests
         {
             var other = World.Grave(playerID: 99L);
             inventory.AddItem("Coins", 3);
-            World.Shrine.GetComponentInChildren<Interactable>(true).Interact(World.Player, false, false);
+            World.Interact();
             Assert.Equal(0, World.Coins);
             if (fillInventory) inventory.AddItem("Wood", 32 * 50);
             other.SetPosition(World.ReturnPoint);

@@ -57,17 +57,11 @@ public class MessageTests
     public void SecondWorldStartsCleanAfterLeavingDuringACall()
     {
         World.Host();
-        World.Player.transform.position = new Vector3(500f, 0f, 300f);
-        World.Player.GetInventory().AddItem("Wood", 5);
-        Game.Step(1f);
-        World.Player.OnDeath();
-        World.Player.transform.position = Vector3.zero;
-        Game.Step(4f);
+        var pin = World.DieFarAway(new Vector3(500f, 0f, 300f));
         World.Call();
-        var pin = Minimap.instance.GetPins()[0];
         World.Grave();
         World.Player.GetInventory().AddItem("Coins", 3);
-        World.Shrine.GetComponentInChildren<Interactable>(true).Interact(World.Player, false, false);
+        World.Interact();
         Game.Leave();
         Assert.Equal(500f, pin.m_pos.x);
         World.Host();

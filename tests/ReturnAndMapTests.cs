@@ -85,15 +85,9 @@ public class MapPinTests
     {
         World.Host();
         var death = new Vector3(500f, 0f, 300f);
-        World.Player.transform.position = death;
-        World.Player.GetInventory().AddItem("Wood", 5);
-        Game.Step(1f);
-        World.Player.OnDeath();
-        World.Player.transform.position = Vector3.zero;
-        Game.Step(1f);
+        var pin = World.DieFarAway(death);
         World.Call();
         Game.Step(3f);
-        var pin = Minimap.instance.GetPins().Single();
         Assert.True((pin.m_pos - World.ReturnPoint).sqrMagnitude < 0.01f);
         var saved = new ZPackage(Minimap.instance.GetMapData());
         Assert.Equal((1, pin.m_name, death.x), (saved.ReadInt(), saved.ReadString(), saved.ReadVector3().x));

@@ -75,7 +75,7 @@ public class StartAndPlacementTests
         wearNTear.RPC_Remove(0L, false);
         World.Grave();
         World.Player.GetInventory().AddItem("Coins", 3);
-        World.Shrine.GetComponentInChildren<Interactable>(true).Interact(World.Player, false, false);
+        World.Interact();
         wearNTear.Remove(false);
         Assert.Equal("The shrine is already calling a gravestone.", World.LastMessage);
         Game.Step(1f);

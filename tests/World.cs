@@ -65,12 +65,28 @@ internal static class World
     }
 
     /// <summary>
+    /// The player dies far away holding wood and comes back to the shrine; returns the death pin.
+    /// </summary>
+    internal static Minimap.PinData DieFarAway(Vector3 death)
+    {
+        Player.transform.position = death;
+        Player.GetInventory().AddItem("Wood", 5);
+        Game.Step(1f);
+        Player.OnDeath();
+        Player.transform.position = Vector3.zero;
+        Game.Step(1f);
+        return Minimap.instance.GetPins().Single();
+    }
+
+    internal static void Interact() => Shrine.GetComponentInChildren<Interactable>(true).Interact(Player, false, false);
+
+    /// <summary>
     /// Interacts with the shrine holding the offering, and lets the summon effect end and the shrine see it.
     /// </summary>
     internal static void Call(int coins = 3)
     {
         if (coins > 0) Player.GetInventory().AddItem("Coins", coins);
-        Shrine.GetComponentInChildren<Interactable>(true).Interact(Player, false, false);
+        Interact();
         Game.Step(1.5f);
     }
 
