@@ -369,7 +369,8 @@ public sealed class ZNetScene : MonoBehaviour
         var near = new List<ZDO>();
         ZDOMan.instance.FindSectorObjects(zone, new SimulationDistance(ActiveArea, 0, false), near, null);
         foreach (var zdo in near.Where(zdo => !instances.ContainsKey(zdo))) CreateObject(zdo);
-        foreach (var (_, view) in instances.Where(pair => !near.Contains(pair.Key)).ToList())
+        var inArea = near.ToHashSet();
+        foreach (var (_, view) in instances.Where(pair => !inArea.Contains(pair.Key)).ToList())
             UnityEngine.Object.Destroy(view.gameObject);
     }
 

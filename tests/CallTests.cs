@@ -6,8 +6,6 @@ namespace RavenstoneShrine.Tests;
 
 public class CallTests
 {
-    private static bool AtReturnPoint(ZDO grave) => ShrineRecovery.IsAtReturnPoint(grave, World.ReturnPoint);
-
     [Fact]
     public void CallTakesTheOfferingAndBringsTheGraveToTheReturnPoint()
     {
@@ -16,7 +14,7 @@ public class CallTests
         World.Call(coins: 5);
         Assert.Equal("Your gravestone has been called.", World.LastMessage);
         Assert.Equal(2, World.Coins);
-        Assert.True(AtReturnPoint(grave));
+        Assert.True(World.AtReturnPoint(grave));
     }
 
     [Fact]
@@ -28,7 +26,7 @@ public class CallTests
         World.Grave(playerID: 99L, x: 540f);
         var empty = Game.CreateGrave(new Vector3(560f, 0f, 0f), World.PlayerID, 0L, new Inventory());
         World.Call();
-        Assert.Equal([false, true, false], new[] { older, latest, empty }.Select(AtReturnPoint));
+        Assert.Equal([false, true, false], new[] { older, latest, empty }.Select(World.AtReturnPoint));
     }
 
     [Fact]

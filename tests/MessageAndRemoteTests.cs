@@ -109,7 +109,7 @@ public class RemoteTests
         Game.Step(1f);
         Assert.Equal([""], client.Results);
         Assert.Equal((1, 32), (client.Effects, client.PinBytes));
-        Assert.True(ShrineRecovery.IsAtReturnPoint(grave, World.ReturnPoint));
+        Assert.True(World.AtReturnPoint(grave));
     }
 
     [Fact]

@@ -49,13 +49,13 @@ public class ReturnTests
         var tombStone = World.Instance("Player_tombstone").GetComponent<TombStone>();
         tombStone.Interact(World.Player, false, false);
         Game.Step(65f);
-        Assert.True(ShrineRecovery.IsAtReturnPoint(grave, World.ReturnPoint));
+        Assert.True(World.AtReturnPoint(grave));
         InventoryGui.instance.Hide();
         Assert.False(tombStone.Interact(World.Player, false, false));
         Assert.Equal("The offering expired. Your gravestone is returning.", World.LastMessage);
         grave.Set(ZDOVars.s_items, new Inventory().Save());
         Game.Step(2f);
-        Assert.True(ShrineRecovery.IsAtReturnPoint(grave, World.ReturnPoint));
+        Assert.True(World.AtReturnPoint(grave));
     }
 
     [Fact]
@@ -73,7 +73,7 @@ public class ReturnTests
         {
             RavenstoneShrinePlugin.Instance.ReturnSeconds.Value = 60;
         }
-        Assert.True(ShrineRecovery.IsAtReturnPoint(grave, World.ReturnPoint));
+        Assert.True(World.AtReturnPoint(grave));
         Assert.Null(ShrineRecovery.Countdown(grave));
     }
 }

@@ -31,6 +31,7 @@ internal static class World
     internal static GameObject Shrine => Instance("RavenstoneShrine");
     internal static ZDO ShrineZDO => Find("RavenstoneShrine");
     internal static Vector3 ReturnPoint => Shrine.transform.Find("returnpoint").position;
+    internal static bool AtReturnPoint(ZDO grave) => ShrineRecovery.IsAtReturnPoint(grave, ReturnPoint);
     internal static string LastMessage => MessageHud.instance.m_messages.LastOrDefault();
     internal static int Coins => Player.GetInventory().GetAllItems().Where(i => i.m_dropPrefab.name == "Coins").Sum(i => i.m_stack);
 
