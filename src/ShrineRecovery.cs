@@ -183,7 +183,7 @@ namespace RavenstoneShrine
             var zdo = ZDOMan.instance.GetZDO(id);
             if (zdo == null || zdo.GetPrefab() != RavenstoneShrinePlugin.ShrineHash || !zdo.GetBool(RavenstoneShrinePlugin.Placed)) return false;
             return TryGetReturnPoint(zdo, out point, out rotation) &&
-                   (character.GetPosition() - point).sqrMagnitude <= 25f;
+                   (character.GetPosition() - point).sqrMagnitude <= UseRange * UseRange;
         }
 
         private static bool TryGetReturnPoint(ZDO shrine, out Vector3 point, out Quaternion rotation)
