@@ -232,8 +232,8 @@ namespace RavenstoneShrine
             message = "You have no remaining gravestones to call.";
             var playerPrefab = ZNetScene.instance.GetPrefab(character.GetPrefab());
             var tomb = TombPrefab(playerPrefab.GetComponent<Player>());
-            long steamID = character.GetLong(ZDOVars.s_playerID);
-            if (!tomb || steamID == 0) return null;
+            long playerID = character.GetLong(ZDOVars.s_playerID);
+            if (!tomb || playerID == 0) return null;
             var all = new List<ZDO>();
             int cursor = 0;
             while (!ZDOMan.instance.GetAllZDOsWithPrefabIterative(tomb.name, all, ref cursor)) { }
@@ -247,7 +247,7 @@ namespace RavenstoneShrine
                     message = "Clear the gravestone at the shrine first.";
                     return null;
                 }
-                if (candidate.GetLong(ZDOVars.s_owner) != steamID || candidate.GetBool(Returned)) continue;
+                if (candidate.GetLong(ZDOVars.s_owner) != playerID || candidate.GetBool(Returned)) continue;
                 long time = candidate.GetLong(ZDOVars.s_timeOfDeath);
                 if (best == null || time > bestTime) { best = candidate; bestTime = time; }
             }
@@ -270,8 +270,8 @@ namespace RavenstoneShrine
             var player = Player.m_localPlayer;
             if (Time.realtimeSinceStartup <= waitingUntil && waitingUntil > 0f && payment == null && player && !player.IsDead())
             {
-                var coinPrefab = price > 0 ? FindItem(item) : null;
-                if (price >= 0 && (price == 0 || coinPrefab))
+                var offeringItem = price > 0 ? FindItem(item) : null;
+                if (price >= 0 && (price == 0 || offeringItem))
                 {
                     var inventory = player.GetInventory();
                     var removeStacks = new List<ItemDrop.ItemData>();
@@ -495,14 +495,14 @@ namespace RavenstoneShrine
         {
             var character = FindCharacter(peer);
             if (character == null) return;
-            long steamID = character.GetLong(ZDOVars.s_playerID);
-            if (steamID == 0) return;
+            long playerID = character.GetLong(ZDOVars.s_playerID);
+            if (playerID == 0) return;
             PrepareMapGraves();
             var snapshot = new ZPackage();
             foreach (ZDOID id in MapGraves)
             {
                 ZDO tomb = ZDOMan.instance.GetZDO(id);
-                if (tomb.GetLong(ZDOVars.s_owner) != steamID || !IsNonEmpty(tomb) ||
+                if (tomb.GetLong(ZDOVars.s_owner) != playerID || !IsNonEmpty(tomb) ||
                     !tomb.GetVec3(PinOrigin, out var origin) && !tomb.GetVec3(OriginPosition, out origin)) continue;
                 snapshot.Write(origin);
                 snapshot.Write(tomb.GetPosition());
