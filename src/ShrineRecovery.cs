@@ -117,8 +117,8 @@ namespace RavenstoneShrine
         }
 
         private static bool Active(ZNetPeer peer, ZRpc rpc) =>
-      ZNet.instance && ZNet.instance.IsServer() && peer.IsReady() && peer.m_rpc == rpc &&
-      ZNet.instance.GetPeer(peer.m_uid) == peer;
+            ZNet.instance && ZNet.instance.IsServer() && peer.IsReady() && peer.m_rpc == rpc &&
+            ZNet.instance.GetPeer(peer.m_uid) == peer;
 
         private static ZDO FindCharacter(ZNetPeer peer)
         {
