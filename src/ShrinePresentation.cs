@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using HarmonyLib;
 using UnityEngine;
 
@@ -78,7 +79,7 @@ internal sealed class ShrineVisuals : MonoBehaviour
     /// <summary>
     /// Handed to every FindGraveAtReturnPoint call, so no new list is made per refresh.
     /// </summary>
-    private readonly System.Collections.Generic.List<ZDO> candidates = new();
+    private readonly List<ZDO> candidates = new();
     private Transform returnPoint;
     private Transform areaFire;
     private Transform fireEnchant;
@@ -259,9 +260,9 @@ internal static class ShrineExpiredGravestonePatch
 
 internal static class ShrineMapPins
 {
-    private static readonly AccessTools.FieldRef<Minimap, System.Collections.Generic.List<Minimap.PinData>> Pins =
-        AccessTools.FieldRefAccess<Minimap, System.Collections.Generic.List<Minimap.PinData>>("m_pins");
-    private static readonly System.Collections.Generic.List<PinMove> Moves = new();
+    private static readonly AccessTools.FieldRef<Minimap, List<Minimap.PinData>> Pins =
+        AccessTools.FieldRefAccess<Minimap, List<Minimap.PinData>>("m_pins");
+    private static readonly List<PinMove> Moves = new();
     private const int RecordBytes = 32;
     private static float nextRefresh;
 
@@ -292,7 +293,7 @@ internal static class ShrineMapPins
         ShowOrigins();
         Moves.Clear();
         var existingPins = Pins(Minimap.instance);
-        var reserved = new System.Collections.Generic.HashSet<Minimap.PinData>();
+        var reserved = new HashSet<Minimap.PinData>();
         var count = snapshot.Size() / RecordBytes;
         for (var i = 0; i < count; ++i)
         {
