@@ -55,7 +55,7 @@ internal static class ShrinePresentation
     /// Passing true includes inactive children, so a hidden interaction still marks a shrine.
     /// </summary>
     internal static bool IsShrine(GameObject root) =>
-        (bool)root.GetComponentInChildren<ShrineInteraction>(true);
+        root.GetComponentInChildren<ShrineInteraction>(true);
 
     internal static void PlaySummonEffect(ZDOID shrine)
     {
