@@ -313,14 +313,14 @@ internal static class ShrineMapPins
                     existing.m_ownerID != 0L || reserved.Contains(existing) ||
                     (expectedDay != null && existing.m_name != expectedDay)) continue;
                 var delta = existing.m_pos - origin;
-                var expectedDistance = delta.x * delta.x + delta.z * delta.z;
+                var distance = delta.x * delta.x + delta.z * delta.z;
                 // 16 is 4 squared, so only pins within 4 m horizontally count; height is ignored.
-                if (expectedDistance > 16f) continue;
+                if (distance > 16f) continue;
                 ++matches;
-                if (best is null || expectedDistance < bestDistance)
+                if (best is null || distance < bestDistance)
                 {
                     best = existing;
-                    bestDistance = expectedDistance;
+                    bestDistance = distance;
                 }
             }
             // Without a day label, two or more pins in range make the match ambiguous, and nothing
