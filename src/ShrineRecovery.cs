@@ -40,7 +40,7 @@ namespace RavenstoneShrine
 
         private static readonly Dictionary<ZDOID, Quote> SummonsInProgress = new Dictionary<ZDOID, Quote>();
         private static readonly SimulationDistance ReturnPointSectors = new SimulationDistance(1, 0, true);
-        private static readonly int Returned = "quaririx.RavenstoneShrine.returned".GetStableHashCode();
+        private static readonly int Summoned = "quaririx.RavenstoneShrine.returned".GetStableHashCode();
         internal static readonly int SummonedAt = "quaririx.RavenstoneShrine.summonedAt".GetStableHashCode();
         private static readonly Dictionary<long, Quote> Quotes = new Dictionary<long, Quote>();
         private static readonly Dictionary<ZRpc, float> LastRequest = new Dictionary<ZRpc, float>();
@@ -247,7 +247,7 @@ namespace RavenstoneShrine
                     message = "Clear the gravestone at the shrine first.";
                     return null;
                 }
-                if (candidate.GetLong(ZDOVars.s_owner) != playerID || candidate.GetBool(Returned)) continue;
+                if (candidate.GetLong(ZDOVars.s_owner) != playerID || candidate.GetBool(Summoned)) continue;
                 long time = candidate.GetLong(ZDOVars.s_timeOfDeath);
                 if (best == null || time > bestTime) { best = candidate; bestTime = time; }
             }
@@ -337,7 +337,7 @@ namespace RavenstoneShrine
             { Reply(peer, quote.Token, "Clear the gravestone at the shrine first."); yield break; }
             var grave = ZDOMan.instance.GetZDO(quote.Tomb);
             if (grave == null || grave.GetLong(ZDOVars.s_owner) != character.GetLong(ZDOVars.s_playerID) ||
-                grave.GetBool(Returned) || !IsNonEmpty(grave))
+                grave.GetBool(Summoned) || !IsNonEmpty(grave))
             { Reply(peer, quote.Token, "Your latest gravestone changed. Try again."); yield break; }
             if (!CanMoveGrave(grave)) { Reply(peer, quote.Token, GraveInUseMessage); yield break; }
             CompleteSummon(peer, quote, grave, point, rotation);
@@ -381,7 +381,7 @@ namespace RavenstoneShrine
                 PendingReturns.Add(tomb.m_uid);
             }
             tomb.Set(AltarRotation, rotation);
-            tomb.Set(Returned, true);
+            tomb.Set(Summoned, true);
             tomb.Set(SummonedAt, ZNet.instance.GetTime().Ticks);
             MoveOwned(tomb, point, rotation);
         }
@@ -431,14 +431,14 @@ namespace RavenstoneShrine
         private static void TryReturnOwned(ZDO tomb, long deadline)
         {
             if (tomb == null || !tomb.IsOwner() || deadline <= 0 ||
-                tomb.GetLong(ReturnDeadline) != deadline || !tomb.GetBool(Returned) || !IsNonEmpty(tomb)) return;
+                tomb.GetLong(ReturnDeadline) != deadline || !tomb.GetBool(Summoned) || !IsNonEmpty(tomb)) return;
             var view = ZNetScene.instance.FindInstance(tomb);
             var container = view ? view.GetComponent<Container>() : null;
             if (container && container.IsInUse()) return;
             var point = tomb.GetVec3(OriginPosition, tomb.GetPosition());
             var rotation = tomb.GetQuaternion(OriginRotation, tomb.GetRotation());
             tomb.Set(ReturnDeadline, 0L);
-            tomb.Set(Returned, false);
+            tomb.Set(Summoned, false);
             tomb.Set(SummonedAt, 0L);
             MoveOwned(tomb, point, rotation);
         }
@@ -447,7 +447,7 @@ namespace RavenstoneShrine
         {
             position = default;
             rotation = default;
-            if (!tomb.GetBool(Returned) || tomb.GetLong(SummonedAt) <= 0 || !tomb.GetVec3(ZDOVars.s_spawnPoint, out position)) return false;
+            if (!tomb.GetBool(Summoned) || tomb.GetLong(SummonedAt) <= 0 || !tomb.GetVec3(ZDOVars.s_spawnPoint, out position)) return false;
             rotation = tomb.GetQuaternion(AltarRotation, tomb.GetRotation());
             return true;
         }
@@ -519,7 +519,7 @@ namespace RavenstoneShrine
                 foreach (ZDOID id in ZDOExtraData.GetAllZDOIDsWithHash(ZDOExtraData.Type.Long, SummonedAt)) MapGraves.Add(id);
                 mapGravesLoaded = true;
             }
-            MapGraves.RemoveWhere(id => { ZDO z = ZDOMan.instance.GetZDO(id); return z == null || !z.GetBool(Returned) || z.GetLong(SummonedAt) == 0; });
+            MapGraves.RemoveWhere(id => { ZDO z = ZDOMan.instance.GetZDO(id); return z == null || !z.GetBool(Summoned) || z.GetLong(SummonedAt) == 0; });
         }
 
         internal static string Countdown(ZDO tomb)
