@@ -128,7 +128,6 @@ public sealed class Inventory
     {
         var prefab = ObjectDB.instance.GetItemPrefab(prefabName);
         var item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
-        item.m_dropPrefab = prefab;
         item.m_stack = amount;
         return AddItem(item);
     }
