@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
@@ -28,7 +29,7 @@ public class MessageTests
     private static ZDO WithDeadline(int seconds)
     {
         var zdo = World.Grave();
-        zdo.Set("quaririx.RavenstoneShrine.returnDeadline".GetStableHashCode(), ZNet.instance.GetTime().Ticks + seconds * 10_000_000L);
+        zdo.Set(World.ReturnDeadline, ZNet.instance.GetTime().Ticks + seconds * TimeSpan.TicksPerSecond);
         return zdo;
     }
 

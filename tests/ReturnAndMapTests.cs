@@ -7,8 +7,6 @@ namespace RavenstoneShrine.Tests;
 
 public class ReturnTests
 {
-    private static readonly int ReturnDeadline = "quaririx.RavenstoneShrine.returnDeadline".GetStableHashCode();
-
     [Fact]
     public void CalledGraveCountsDownAndGoesBackWhenItExpires()
     {
@@ -33,7 +31,7 @@ public class ReturnTests
         var now = ZNet.instance.GetTime().Ticks;
         string Left(double seconds)
         {
-            grave.Set(ReturnDeadline, now + (long)(seconds * TimeSpan.TicksPerSecond));
+            grave.Set(World.ReturnDeadline, now + (long)(seconds * TimeSpan.TicksPerSecond));
             return ShrineRecovery.Countdown(grave);
         }
         Assert.Equal(["Returns in 01:00", "Returns in 01:01:41", "Returns in 00:00"], new[] { Left(59.2), Left(3700.5), Left(-5) });

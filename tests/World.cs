@@ -19,6 +19,11 @@ internal static class World
 {
     internal const long PlayerID = 42L;
 
+    /// <summary>
+    /// The key under which the plug-in stores a called grave's return deadline in ticks.
+    /// </summary>
+    internal static readonly int ReturnDeadline = "quaririx.RavenstoneShrine.returnDeadline".GetStableHashCode();
+
     static World()
     {
         Paths.ConfigPath = Directory.CreateTempSubdirectory().FullName;
